@@ -20,23 +20,23 @@ namespace Dordavio
     /// </summary>
     internal static class StreamingSelfTest
     {
-        private const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic;
+        internal const BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic;
 
         /// <summary>
         /// Throws NullReferenceException if the named instance field is absent, which is how a
         /// renamed private field surfaces here.
         /// </summary>
-        private static void Set(object instance, string field, object value)
+        internal static void Set(object instance, string field, object value)
         {
             instance.GetType().GetField(field, Fields).SetValue(instance, value);
         }
 
-        private static object Get(object instance, string field)
+        internal static object Get(object instance, string field)
         {
             return instance.GetType().GetField(field, Fields).GetValue(instance);
         }
 
-        private static void Require(bool value, string reason)
+        internal static void Require(bool value, string reason)
         {
             if (!value) throw new InvalidOperationException(reason);
         }
@@ -46,7 +46,7 @@ namespace Dordavio
         /// timers, BeginInvoke callbacks and queued UI work run while waiting; throws
         /// TimeoutException once timeout milliseconds have passed.
         /// </summary>
-        private static void PumpUntil(Func<bool> ready, int timeout)
+        internal static void PumpUntil(Func<bool> ready, int timeout)
         {
             var clock = Stopwatch.StartNew();
             while (!ready())
