@@ -113,7 +113,33 @@ namespace Dordavio
                 Require(Message.Text(accept, "session") == "s4" && !Message.Flag(accept, "allow") && Get(owner, "consent") == null,
                     "Request while unavailable was not refused");
                 report.AppendLine("PASS consent grants only ticked permissions; deny, busy, unavailable and unapproved sessions refused");
+                CheckEnding(owner, sent);
+                report.AppendLine("PASS session ends on closing the viewer, unticking availability and a lost connection; the viewer keeps the reason");
             }
+        }
+
+        private static void CheckEnding(MainForm owner, Func<Dictionary<string, object>> sent)
+        {
+            Set(owner, "session", "v1");
+            Set(owner, "role", "viewer");
+            var viewer = new ViewerForm(owner, "Помощник", true, true, true, null);
+            Set(owner, "viewer", viewer);
+            viewer.Show();
+            viewer.Close();
+            Require(viewer.IsDisposed && !owner.IsDisposed && Get(owner, "session") == null && Message.Text(sent(), "type") == "end",
+                "Closing the viewer did not end the session");
+            ((CheckBox)Get(owner, "available")).Checked = true;
+            Set(owner, "session", "h1");
+            Set(owner, "role", "host");
+            ((CheckBox)Get(owner, "available")).Checked = false;
+            Require(Get(owner, "session") == null && Message.Text(sent(), "session") == "h1", "Unticking availability did not end the session");
+            Set(owner, "session", "v2");
+            Set(owner, "role", "viewer");
+            viewer = new ViewerForm(owner, "Помощник", true, true, true, null);
+            Set(owner, "viewer", viewer);
+            typeof(MainForm).GetMethod("Disconnected", Fields).Invoke(owner, new object[] { "Проверка" });
+            Require(Get(owner, "session") == null && Get(owner, "client") == null && viewer.Ended && !viewer.IsDisposed &&
+                ((PictureBox)Get(viewer, "screen")).Controls[0].Text.EndsWith("Проверка"), "Lost connection did not end the session with its reason");
         }
 
         private static void CheckFiles(MainForm owner, Func<Dictionary<string, object>> sent)
