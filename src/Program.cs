@@ -70,10 +70,7 @@ namespace Dordavio
                 Environment.Exit(SmokeTest.Run(args));
                 return;
             }
-            // Mono has no SID for the user and throws; the user name then keeps copies apart.
-            string id;
-            try { id = WindowsIdentity.GetCurrent().User.Value; }
-            catch (NotImplementedException) { id = Environment.UserName; }
+            string id; try { id = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { id = Environment.UserName; /* Mono has no SID. */ }
             bool created;
             // "Local\\" scopes the mutex to the current session, and the user SID in the name
             // allows one copy per Windows user; other users on the same machine don't block each

@@ -7,6 +7,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
@@ -33,7 +34,7 @@ namespace Dordavio {
             tcp.Connect (host, int.Parse (ConfigurationManager.AppSettings ["RelayPort"]));
             // Pings every 15 seconds keep the line busy, so a minute of silence means it is lost.
             tcp.ReceiveTimeout = 60000;
-            stream = new SslStream (tcp.GetStream (), false, delegate (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors) {
+            stream = new SslStream (tcp.GetStream (), false, delegate (object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) {
                 using (SHA256 sha = SHA256.Create ())
                     return certificate != null && Message.Hex (sha.ComputeHash (certificate.GetRawCertData ())) == pin;
             });
