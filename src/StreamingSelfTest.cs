@@ -172,9 +172,10 @@ namespace Dordavio
                     finally
                     {
                         // Always releases the blocked decoder, even on failure, so its thread can
-                        // finish before the events and forms are disposed.
+                        // finish before the events and forms are disposed; only a decoder that
+                        // started is awaited, so a failure to start remains the reported cause.
                         releaseDecode.Set();
-                        Require(decodeFinished.WaitOne(2000), "Decoder did not stop");
+                        if (decodeStarted.WaitOne(0)) Require(decodeFinished.WaitOne(2000), "Decoder did not stop");
                     }
                 }
             }
