@@ -60,7 +60,7 @@ namespace Dordavio
                 : UnhandledExceptionMode.CatchException);
             MainForm main = null;
             // The handler captures the variable main, not its current value. It sees null until
-            // line 74 assigns the form, and until then errors fall back to a message box.
+            // the form is created below, and until then errors fall back to a message box.
             Application.ThreadException += (sender, e) => HandleUiException(main, e.Exception);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -231,8 +231,8 @@ namespace Dordavio
                     byte[] checksumBytes;
                     using (SHA256 sha = SHA256.Create()) checksumBytes = sha.ComputeHash(payload);
                     string checksum = Message.Hex(checksumBytes);
-                    // Any close or failure is written to failure and checked only at 285 after the
-                    // session ends, so a failure shows up there or as a wait timeout.
+                    // Any close or failure is written to failure and checked only after the session
+                    // ends, so a failure shows up there or as a wait timeout.
                     host.Closed += r => failure = r;
                     viewer.Closed += r => failure = r;
                     host.Received += delegate (Dictionary<string, object> m) {
@@ -252,7 +252,7 @@ namespace Dordavio
                                 flow.Acknowledge(Message.Int(m, "sequence"));
                                 break;
                             case "input":
-                                // 0x41 is the key code the viewer sends at 259 and 268; any other
+                                // 0x41 is the key code the viewer sends below; any other
                                 // input is ignored.
                                 if (Message.Text(m, "action") == "key" && Message.Int(m, "key") == 0x41) {
                                     Interlocked.Increment(ref inputCount);
