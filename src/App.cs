@@ -55,7 +55,7 @@ namespace Dordavio
             {
                 reconnect.Start(); Shown += delegate { ConnectServer(); };
             }
-            FormClosing += delegate(object sender, FormClosingEventArgs e) { DiagnosticLog.Write("main.closing reason=" + e.CloseReason.ToString(), null); closing = true; reconnect.Stop(); CleanupSession(); if (client != null) client.Dispose(); };
+            FormClosing += delegate(object sender, FormClosingEventArgs e) { DiagnosticLog.Write("main.closing reason=" + e.CloseReason, null); closing = true; reconnect.Stop(); CleanupSession(); if (client != null) client.Dispose(); };
         }
         internal static Label LabelAt(Control parent, string text, int x, int y, int w, int h, float size = 10F, bool bold = false)
         {
@@ -352,7 +352,7 @@ namespace Dordavio
                 {
                     EndSession(); return;
                 }
-                role = Message.Text(m, "role");
+                role = startedRole;
                 var permissions = (Dictionary<string, object>)m["permissions"];
                 controlAllowed = Message.Flag(permissions, "control");
                 filesAllowed = Message.Flag(permissions, "files");

@@ -66,7 +66,7 @@ namespace Dordavio
             Application.SetCompatibleTextRenderingDefault(false);
             // The smoke test runs before the mutex is taken, so it can run alongside a normal copy
             // for the same user.
-            if (args.Length > 0 && args[0] == "--smoke-test") {
+            if (smoke) {
                 Environment.Exit(SmokeTest.Run(args));
                 return;
             }
@@ -228,9 +228,8 @@ namespace Dordavio
                         if (!rejected) throw new IOException("JPEG dimension validation failed");
                         report.AppendLine("PASS JPEG dimensions checked before GDI+ decode");
                     }
-                    byte[] checksumBytes;
-                    using (SHA256 sha = SHA256.Create()) checksumBytes = sha.ComputeHash(payload);
-                    string checksum = Message.Hex(checksumBytes);
+                    string checksum;
+                    using (SHA256 sha = SHA256.Create()) checksum = Message.Hex(sha.ComputeHash(payload));
                     // Any close or failure is written to failure and checked only after the session
                     // ends, so a failure shows up there or as a wait timeout.
                     host.Closed += r => failure = r;
